@@ -1,0 +1,27 @@
+using System.IO;
+
+namespace lorvinix.Web
+{
+    public static class MimeTypes
+    {
+        public static string GetFileMimeType(string fileName)
+        {
+            // Path.GetExtension keeps the leading dot and case is not normalized, so ".JPG" or
+            // ".Jpg" falls through to application/octet-stream.
+            switch (Path.GetExtension(fileName))
+            {
+                case ".jpeg":
+                case ".jpg": return "image/jpeg";
+                case ".gif": return "image/gif";
+                case ".tiff": return "image/tiff";
+                case ".txt": return "text/plain";
+                case ".xml": return "text/xml";
+                case ".pdf": return "application/pdf";
+                case ".rtf": return "application/rtf";
+                case ".zip": return "application/zip";
+                // Unknown or missing extensions download as a generic binary stream.
+                default: return "application/octet-stream";
+            }
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace lorvinix.Data.Azure.Tables
+{
+    public enum GenericTableContextOperationName
+    {
+        Add,
+        Update,
+        Delete
+    }
+}

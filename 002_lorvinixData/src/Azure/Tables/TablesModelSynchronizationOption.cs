@@ -1,0 +1,8 @@
+namespace lorvinix.Data.Azure.Tables
+{
+    public enum TablesModelSynchronizationOption
+    {
+        PreserveAzureTableIfNotInModel,
+        DeleteAzureTableIfNotInModel
+    }
+}

@@ -1,0 +1,45 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.Linq;
+
+namespace lorvinix.Data.SQL
+{
+	public class SqlCmd
+	{
+		protected const string FIELD_SEPARATOR = ", ";
+
+		protected string _tableName;
+		protected List<SqlParameter> _parameters;
+
+		protected SqlCmd(string tableName)
+		{
+			if (string.IsNullOrWhiteSpace(tableName))
+			{
+				throw new ArgumentNullException("tableName");
+			}
+
+			_tableName = tableName;
+
+			_parameters = new List<SqlParameter>();
+		}
+
+		protected string AddParameterAndGetName(string fieldName, object value)
+		{
+			if (string.IsNullOrWhiteSpace(fieldName))
+			{
+				throw new ArgumentNullException("fieldName");
+			}
+
+			fieldName = fieldName.Replace("@", string.Empty);
+			var parameterName = string.Format("@{0}", fieldName);
+
+			var count = _parameters.Count(p => p.ParameterName == parameterName);
+			if (count > 0) { parameterName += count + 1; }
+
+			_parameters.Add(new SqlParameter(parameterName, value));
+
+			return parameterName;
+		}
+	}
+}
