@@ -53,8 +53,8 @@ namespace lorvinix.Data.Sql
         #region Variables
         private string _connectionString;
         /// <summary>
-        /// Set only by Begin and never cleared, so after Commit, RollBack or Dispose it still reads
-        /// true and later calls reuse disposed objects.
+        /// Set by Begin and cleared by Dispose (which Commit and RollBack call), so the next
+        /// call begins anew.
         /// </summary>
         private bool _isConnectionOpen;
         private int _commandTimeout;
@@ -287,7 +287,7 @@ namespace lorvinix.Data.Sql
             /// 
             SetCommandText(cmd);
             DataTable table = new DataTable("data");
-            // The adapter is built once around the shared command and reused, relying on that
+            // The adapter is built once per transaction around the shared command and reused, relying on that
             // command being reconfigured before each Fill.
             if (objDataAdapter == null)
                 objDataAdapter = new SqlDataAdapter(objCommand);
@@ -420,6 +420,8 @@ namespace lorvinix.Data.Sql
             objCommand.Dispose();
             objTransaccion.Dispose();
             objConection.Dispose();
+            objDataAdapter = null;
+            _isConnectionOpen = false;
         }
 
         /// <summary>

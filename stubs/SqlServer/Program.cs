@@ -80,8 +80,9 @@ namespace SqlServerStandIn
                     Send(0x04, reply.ToArray());
                 }
             }
-            catch (IOException)
+            catch (Exception ex)
             {
+                Console.Error.WriteLine(ex.Message);
             }
             finally
             {
@@ -180,10 +181,10 @@ namespace SqlServerStandIn
             int databaseLength = request.ReadUInt16();
             request.BaseStream.Position = databaseOffset;
             _database = databaseLength == 0 ? "master" : request.ReadUnicode(databaseLength);
-            _db = new SqliteConnection("Data Source=" + Path.Combine(_folder, _database + ".db"));
+            _db = new SqliteConnection("Data Source=" + Path.Combine(_folder, _database + ".db") + ";Journal Mode=Wal");
             _db.Open();
-            Exec("PRAGMA journal_mode=WAL");
             Exec("PRAGMA busy_timeout=10000");
+            Exec("PRAGMA journal_mode=WAL");
             reply.WriteLoginAck(_database, packetSize);
             reply.WriteDone(TdsWriter.Done, 0, 0);
             _packetSize = packetSize;
@@ -289,7 +290,7 @@ namespace SqlServerStandIn
             if (procedure.Success)
             {
                 Exec("CREATE TABLE IF NOT EXISTS " + Procedures + " (name TEXT PRIMARY KEY, body TEXT)");
-                Scalar("INSERT INTO " + Procedures + " (name, body) VALUES (@name, @body)", ProcedureName(procedure.Groups[1].Value), procedure.Groups[3].Value);
+                Scalar("INSERT OR REPLACE INTO " + Procedures + " (name, body) VALUES (@name, @body)", ProcedureName(procedure.Groups[1].Value), procedure.Groups[3].Value);
                 return -1;
             }
             if (Regex.IsMatch(sql, @"^\s*SELECT\s+@@DBTS\s*;?\s*$", Options))

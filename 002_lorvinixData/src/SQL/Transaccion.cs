@@ -395,6 +395,8 @@ namespace lorvinix.Data.SQL
             this.objCommand.Dispose();
             this.objTransaccion.Dispose();
             this.objConexion.Dispose();
+            this.objDataAdapter = null;
+            _isConnectionOpen = false;
         }
         #endregion
 
