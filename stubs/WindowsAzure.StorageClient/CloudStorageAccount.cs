@@ -1,5 +1,8 @@
 // Stand-in for Microsoft.WindowsAzure.CloudStorageAccount of the Azure StorageClient 1.x library,
 // which no registry serves. The work is handed to Azure.Storage.Queues and Azure.Data.Tables.
+using System.Net.Http;
+using Azure.Core;
+using Azure.Core.Pipeline;
 using Azure.Data.Tables;
 using Azure.Storage.Queues;
 using Microsoft.WindowsAzure.StorageClient;
@@ -8,6 +11,11 @@ namespace Microsoft.WindowsAzure
 {
     public class CloudStorageAccount
     {
+        // Each request on its own connection: under Mono a kept-alive connection that the emulator
+        // has closed fails at the next request, which the client then retries after the service
+        // already did the work (a delete then answers 404).
+        private static readonly HttpPipelineTransport Transport =
+            new HttpClientTransport(new HttpClient { DefaultRequestHeaders = { ConnectionClose = true } });
         private readonly string _connectionString;
 
         private CloudStorageAccount(string connectionString)
@@ -28,12 +36,12 @@ namespace Microsoft.WindowsAzure
 
         public CloudQueueClient CreateCloudQueueClient()
         {
-            return new CloudQueueClient(new QueueServiceClient(_connectionString));
+            return new CloudQueueClient(new QueueServiceClient(_connectionString, new QueueClientOptions { Transport = Transport }));
         }
 
         public CloudTableClient CreateCloudTableClient()
         {
-            return new CloudTableClient(new TableServiceClient(_connectionString));
+            return new CloudTableClient(new TableServiceClient(_connectionString, new TableClientOptions { Transport = Transport }));
         }
     }
 }
