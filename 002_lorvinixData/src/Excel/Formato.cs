@@ -86,9 +86,9 @@ namespace lorvinix.Data.Excel
 
 		public static string Formatear(decimal valor)
 		{
-			string cadenaInsert = valor.ToString().Trim();
-			// Every '.' in the decimal's current-culture text is replaced with 's'.
-			return Formatear(Convert.ToString(cadenaInsert.Replace(".", "s")));
+			string cadenaInsert = valor.ToString(System.Globalization.CultureInfo.InvariantCulture).Trim();
+			// The invariant culture gives a '.' decimal point whatever the current culture.
+			return Formatear(Convert.ToString(cadenaInsert));
 		}
 
 		public static string Formatear(double valor)

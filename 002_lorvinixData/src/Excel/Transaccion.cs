@@ -214,6 +214,7 @@ namespace lorvinix.Data.Excel
         /// <param name="orden">Parte OrderBy de la sentencia Select. Especifique si desean ordenar los datos del DataTable obtenido.</param>
         public Lector Select(string nombreTabla, List<string> campos, string condiciones, string orden)
         {
+            this.ValidarCampos(campos);
             // formar la cadena de campos
             StringBuilder objSQL = new StringBuilder();
             // coger el primero
