@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Starts the stand-ins of stubs/ (the SQL Server stand-in on 127.0.0.1:14330, Azurite on
-# 127.0.0.1:10000-10002), runs the command given, then stops them. Data lives in a new
-# temporary folder each time.
+# 127.0.0.1:10000-10002) and lorvinix.Web's example site (127.0.0.1:18080), runs the command
+# given, then stops them. Data lives in a new temporary folder each time.
 set -u
 stubs=$(cd "$(dirname "$0")" && pwd)
 data=$(mktemp -d)
@@ -12,9 +12,11 @@ mono "$stubs/SqlServer/bin/Debug/net48/SqlServerStandIn.exe" 14330 "$data/sql" >
 pids=$!
 "$stubs/node_modules/.bin/azurite" --silent --skipApiVersionCheck --location "$data/azurite" >"$data/azurite.log" 2>&1 &
 pids="$pids $!"
+bash "$stubs/../001_lorvinixWeb/examples/Site/serve.sh" 18080 >"$data/site.log" 2>&1 &
+pids="$pids $!"
 trap 'kill $pids 2>/dev/null; wait 2>/dev/null; rm -rf "$data"' EXIT
 
-for port in 14330 10001 10002; do
-  for _ in $(seq 100); do (echo >"/dev/tcp/127.0.0.1/$port") 2>/dev/null && break; sleep 0.2; done
+for port in 14330 10001 10002 18080; do
+  for _ in $(seq 300); do (echo >"/dev/tcp/127.0.0.1/$port") 2>/dev/null && break; sleep 0.2; done
 done
 "$@"

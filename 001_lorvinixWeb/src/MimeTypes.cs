@@ -6,9 +6,9 @@ namespace lorvinix.Web
     {
         public static string GetFileMimeType(string fileName)
         {
-            // Path.GetExtension keeps the leading dot and case is not normalized, so ".JPG" or
-            // ".Jpg" falls through to application/octet-stream.
-            switch (Path.GetExtension(fileName))
+            // Path.GetExtension keeps the leading dot; the case is normalized, so ".JPG" or ".Jpg"
+            // match too.
+            switch (Path.GetExtension(fileName)?.ToLowerInvariant())
             {
                 case ".jpeg":
                 case ".jpg": return "image/jpeg";
