@@ -287,8 +287,8 @@ namespace lorvinix.Data.Sql
             /// 
             SetCommandText(cmd);
             DataTable table = new DataTable("data");
-            // The adapter is built once per transaction around the shared command and reused, relying on that
-            // command being reconfigured before each Fill.
+            // The adapter is built once per transaction around the shared command and reused,
+            // relying on that command being reconfigured before each Fill.
             if (objDataAdapter == null)
                 objDataAdapter = new SqlDataAdapter(objCommand);
             objDataAdapter.Fill(table);

@@ -84,37 +84,16 @@ namespace SqlServerStandIn
                         decimal value = (decimal)magnitude / (decimal)BigInteger.Pow(10, scale);
                         return positive ? value : -value;
                     }
-                case 0x6E: // MONEYN
-                    ReadByte();
-                    switch (ReadByte())
-                    {
-                        case 0: return null;
-                        case 4: return ReadInt32() / 10000m;
-                        default:
-                            long high = ReadInt32();
-                            return ((high << 32) | ReadUInt32()) / 10000m;
-                    }
                 case 0x6F: // DATETIMN
                     ReadByte();
-                    switch (ReadByte())
-                    {
-                        case 0: return null;
-                        case 4: return new DateTime(1900, 1, 1).AddDays(ReadUInt16()).AddMinutes(ReadUInt16());
-                        default: return new DateTime(1900, 1, 1).AddDays(ReadInt32()).AddMilliseconds(Math.Round(ReadUInt32() / 0.3));
-                    }
-                case 0x24: // GUIDTYPE
-                    ReadByte();
-                    return ReadByte() == 0 ? (object)null : new Guid(ReadBytes(16));
+                    if (ReadByte() == 0) return null;
+                    return new DateTime(1900, 1, 1).AddDays(ReadInt32()).AddMilliseconds(Math.Round(ReadUInt32() / 0.3));
                 case 0xE7: // NVARCHAR
-                case 0xEF: // NCHAR
-                case 0xA7: // BIGVARCHAR
-                case 0xAF: // BIGCHAR
                     {
                         ushort max = ReadUInt16();
                         ReadBytes(5);
                         byte[] bytes = max == 0xFFFF ? ReadPlp() : ReadShortBytes();
-                        if (bytes == null) return null;
-                        return type == 0xE7 || type == 0xEF ? Encoding.Unicode.GetString(bytes) : Encoding.GetEncoding(1252).GetString(bytes);
+                        return bytes == null ? null : Encoding.Unicode.GetString(bytes);
                     }
                 case 0xA5: // BIGVARBINARY
                 case 0xAD: // BIGBINARY
