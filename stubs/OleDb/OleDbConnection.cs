@@ -19,6 +19,7 @@ namespace System.Data.OleDb
     {
         private string _file;
         private IWorkbook _workbook;
+        private ICellStyle _dateStyle;
 
         public string ConnectionString { get; set; }
 
@@ -92,8 +93,11 @@ namespace System.Data.OleDb
         /// </summary>
         internal void Save()
         {
-            ICellStyle dateStyle = _workbook.CreateCellStyle();
-            dateStyle.DataFormat = _workbook.CreateDataFormat().GetFormat("yyyy-mm-dd hh:mm:ss");
+            if (_dateStyle == null)
+            {
+                _dateStyle = _workbook.CreateCellStyle();
+                _dateStyle.DataFormat = _workbook.CreateDataFormat().GetFormat("yyyy-mm-dd hh:mm:ss");
+            }
             foreach (string table in TableNames())
             {
                 string sheetName = table.TrimEnd('$');
@@ -120,7 +124,7 @@ namespace System.Data.OleDb
                             ICell cell = row.CreateCell(c);
                             if (value is string) cell.SetCellValue((string)value);
                             else if (value is bool) cell.SetCellValue((bool)value);
-                            else if (value is DateTime) { cell.SetCellValue((DateTime)value); cell.CellStyle = dateStyle; }
+                            else if (value is DateTime) { cell.SetCellValue((DateTime)value); cell.CellStyle = _dateStyle; }
                             else cell.SetCellValue(Convert.ToDouble(value));
                         }
                     }
