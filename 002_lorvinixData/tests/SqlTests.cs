@@ -41,7 +41,8 @@ namespace lorvinix.Data.Tests
         public void TransaccionRunsEveryKindOfCommand()
         {
             string table = NewTable("DTrJob");
-            var tr = new Transaccion(ConfigurationManager.ConnectionStrings["Test"].ConnectionString);
+            // A string given as it is, though "AttachDbFilename=" holds "name=".
+            var tr = new Transaccion(ConfigurationManager.ConnectionStrings["Test"].ConnectionString + ";AttachDbFilename=datatests.mdf");
             tr.Begin(IsolationLevel.Serializable);
             Assert.Equal(IsolationLevel.Serializable, tr.IsolationLevel);
             Assert.Equal(1, tr.ExecuteNonQuery("INSERT INTO [DTrJob] (Name, Age) VALUES ('Ann', 20)"));
@@ -130,11 +131,14 @@ namespace lorvinix.Data.Tests
             var insert = new SqlCmdInsert("[" + table + "]");
             insert.AddFieldWithValue(new SchemaFieldName("Name"), "Ann");
             insert.AddFieldWithValue(new SchemaFieldName("Age"), 41);
-            Assert.Equal("INSERT INTO [DInsJob] ([Name], [Age]) VALUES (@Name, @Age)", insert.Cmd);
+            insert.AddFieldWithValue(new SchemaFieldName("Unit Price"), 9.5m);
+            Assert.Equal("INSERT INTO [DInsJob] ([Name], [Age], [Unit Price]) VALUES (@Name, @Age, @UnitPrice)", insert.Cmd);
 
             var tr = new Transaccion(Name);
+            tr.ExecuteNonQuery("ALTER TABLE [DInsJob] ADD [Unit Price] DECIMAL(9,2)");
             Assert.Equal(1, tr.ExecuteNonQuery(insert.Cmd, insert.Parameters));
             Assert.Equal(41, tr.ExecuteScalar("SELECT Age FROM [DInsJob] WHERE Name = 'Ann'"));
+            Assert.Equal(9.5m, tr.ExecuteScalar("SELECT [Unit Price] FROM [DInsJob] WHERE Name = 'Ann'"));
             tr.Commit();
         }
     }

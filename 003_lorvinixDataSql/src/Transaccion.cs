@@ -114,7 +114,7 @@ namespace lorvinix.Data.Sql
             {
                 // Every occurrence of "name=" is removed and the remainder is used as the
                 // configuration key, so "name=Main" looks up "Main".
-                if (_connectionString.Contains("name="))
+                if (_connectionString.StartsWith("name="))
                 {
                     var connectionSstringName = _connectionString.Replace("name=", "");
                     var settings = ConfigurationManager.ConnectionStrings[connectionSstringName];

@@ -43,7 +43,8 @@ namespace lorvinix.Data.Sql.Tests
             reader.Close();
             tr.Commit();
 
-            using (var check = new Transaccion(Db.Name))
+            // A string given as it is, though "AttachDbFilename=" holds "name=".
+            using (var check = new Transaccion(Db.ConnectionString + ";AttachDbFilename=sqltests.mdf"))
             {
                 Assert.Equal(2, Convert.ToInt32(check.ExecuteScalar("SELECT COUNT(1) FROM [" + table + "]")));
                 check.Commit();

@@ -300,7 +300,7 @@ namespace SqlServerStandIn
                 var column = new[] { new Column { Type = ColumnType.Binary8 } };
                 reply.WriteColumns(column);
                 reply.WriteRow(column, new object[] { value });
-                reply.WriteDone(doneToken, TdsWriter.DoneMore | TdsWriter.DoneCount, 1);
+                reply.WriteDone(doneToken, TdsWriter.DoneMore | TdsWriter.DoneCount, 1, TdsWriter.Select);
                 return -1;
             }
 
@@ -312,7 +312,10 @@ namespace SqlServerStandIn
                 {
                     command.Parameters.AddWithValue(parameter.Key, parameter.Value ?? DBNull.Value);
                 }
-                int changed;
+                // SQLite's own count repeats the last change after a statement that changes none,
+                // so the rows changed are told by its running total; only INSERT, UPDATE and DELETE
+                // report them, as SQL Server does.
+                long before = Convert.ToInt64(Scalar("SELECT total_changes()"));
                 using (SqliteDataReader reader = command.ExecuteReader())
                 {
                     do
@@ -323,14 +326,14 @@ namespace SqlServerStandIn
                         }
                     }
                     while (reader.NextResult());
-                    changed = reader.RecordsAffected;
                 }
+                long changed = Convert.ToInt64(Scalar("SELECT total_changes()")) - before;
                 if (changed > 0)
                 {
                     // @@DBTS grows with each change: it is kept in the database's user_version.
                     Exec("PRAGMA user_version = " + (Convert.ToInt64(Scalar("PRAGMA user_version")) + 1));
                 }
-                return changed;
+                return Regex.IsMatch(sql, @"(?:^|;)\s*(?:INSERT|UPDATE|DELETE)\b", Options) ? changed : -1;
             }
         }
 
@@ -361,7 +364,7 @@ namespace SqlServerStandIn
             {
                 reply.WriteRow(columns, row);
             }
-            reply.WriteDone(doneToken, TdsWriter.DoneMore | TdsWriter.DoneCount, rows.Count);
+            reply.WriteDone(doneToken, TdsWriter.DoneMore | TdsWriter.DoneCount, rows.Count, TdsWriter.Select);
         }
 
         /// <summary>

@@ -137,6 +137,8 @@ namespace SqlServerStandIn
     {
         public const byte Done = 0xFD, DoneProc = 0xFE, DoneInProc = 0xFF;
         public const ushort DoneMore = 0x01, DoneError = 0x02, DoneCount = 0x10, DoneAttention = 0x20;
+        // The command a DONE token closes: the rows of a SELECT are not rows affected.
+        public const ushort Select = 0xC1;
         private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
 
         public TdsWriter() : base(new MemoryStream(), Encoding.Unicode) { }
@@ -192,11 +194,11 @@ namespace SqlServerStandIn
             Write(new byte[] { 9, 0, 0x05, 0x77 });
         }
 
-        public void WriteDone(byte token, ushort status, long rowCount)
+        public void WriteDone(byte token, ushort status, long rowCount, ushort command = 0)
         {
             Write(token);
             Write(status);
-            Write((ushort)0);
+            Write(command);
             Write(rowCount);
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace lorvinix.Data.SQL
 {
@@ -31,7 +32,7 @@ namespace lorvinix.Data.SQL
 				throw new ArgumentNullException("fieldName");
 			}
 
-			fieldName = fieldName.Replace("@", string.Empty);
+			fieldName = Regex.Replace(fieldName, @"\W", string.Empty);
 			var parameterName = string.Format("@{0}", fieldName);
 
 			var count = _parameters.Count(p => p.ParameterName == parameterName);

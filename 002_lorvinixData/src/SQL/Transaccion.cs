@@ -112,7 +112,7 @@ namespace lorvinix.Data.SQL
             else
             {
                 string strCadena = "name=";
-                if (_connectionString.Contains(strCadena))
+                if (_connectionString.StartsWith(strCadena))
                 {
                     string strNombreConexion = _connectionString.Replace(strCadena, "");
 
