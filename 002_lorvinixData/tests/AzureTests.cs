@@ -140,12 +140,15 @@ namespace lorvinix.Data.Tests
             Assert.Equal("Cid", table.GetFirst(table.Entities.Where(c => c.PartitionKey == "b")).Name);
             Assert.Equal("Ann", table.GetSingle(table.Entities.Where(c => c.Name == "Ann")).Name);
             Assert.Equal(2, table.GetByPartitionKey("a").Count());
+            Assert.Single(table.Get(table.Entities.Where(c => c.PartitionKey == "a").Take(1)));
             Assert.Equal(3, table.GetAll().Count());
             Assert.Equal(3, table.Count());
             Assert.Equal(1, table.Count(table.Entities.Where(c => c.Age < 25)));
             Assert.True(table.Exists("b", "1"));
             Assert.False(table.Exists(table.Entities.Where(c => c.Age > 99)));
 
+            // Another writer changes a row that this context has read.
+            new GenericTableContext<Customer>(Account, table.EntitySetName).Update(new Customer("a", "1", "Ann") { Age = 22 });
             table.Update(new Customer("a", "1", "Ann Marie") { Age = 21 });
             table.Update(new Customer("b", "1", "Cid") { Age = 41 }, true);
             Assert.Equal(21, table.Get("a", "1").Age);
@@ -203,6 +206,7 @@ namespace lorvinix.Data.Tests
             Assert.True(manager.Add(prefix + "one"));
             Assert.False(manager.Add(prefix + "one"));
             Assert.True(manager.Exists(prefix + "one"));
+            Assert.True(manager.Exists(prefix.ToUpperInvariant() + "ONE"));
 
             var model = new TableModel(Account);
             model.TableNames.Add(prefix + "two");

@@ -57,9 +57,12 @@ namespace Microsoft.WindowsAzure.StorageClient
             }
         }
 
+        /// <summary>
+        /// Table names are not case-sensitive in the service.
+        /// </summary>
         public bool DoesTableExist(string tableName)
         {
-            return _service.Query(TableClient.CreateQueryFilter($"TableName eq {tableName}")).Any();
+            return _service.Query().Any(t => string.Equals(t.Name, tableName, StringComparison.OrdinalIgnoreCase));
         }
 
         public IEnumerable<string> ListTables()
@@ -222,7 +225,7 @@ namespace Microsoft.WindowsAzure.StorageClient
         }
 
         /// <summary>
-        /// Runs the query's own filter and projection at the table service, reading every page.
+        /// Runs the query's own filter, projection and $top at the table service, reading every page.
         /// </summary>
         public IEnumerable<TElement> Execute()
         {
@@ -249,12 +252,14 @@ namespace Microsoft.WindowsAzure.StorageClient
                 filters.Add(value);
             }
             IEnumerable<string> select = options.TryGetValue("$select", out value) ? value.Split(',') : null;
+            int? top = options.TryGetValue("$top", out value) ? int.Parse(value, CultureInfo.InvariantCulture) : (int?)null;
 
             List<TableEntity> rows;
             try
             {
-                rows = context.Service.GetTableClient(table)
-                    .Query<TableEntity>(filters.Count == 0 ? null : string.Join(" and ", filters.Select(f => "(" + f + ")")), null, select).ToList();
+                IEnumerable<TableEntity> found = context.Service.GetTableClient(table)
+                    .Query<TableEntity>(filters.Count == 0 ? null : string.Join(" and ", filters.Select(f => "(" + f + ")")), top, select);
+                rows = (top.HasValue ? found.Take(top.Value) : found).ToList();
             }
             catch (RequestFailedException ex) when (ex.Status == 404 && context.IgnoreResourceNotFoundException)
             {
@@ -285,6 +290,9 @@ namespace Microsoft.WindowsAzure.StorageClient
                 {
                     property.SetValue(tracked.Entity, property.GetValue(entity, null), null);
                 }
+                // The fresh row's ETag comes with its values.
+                context.Detach(tracked.Entity);
+                context.AttachTo(table, tracked.Entity, row.ETag.ToString());
             }
             return (TElement)tracked.Entity;
         }

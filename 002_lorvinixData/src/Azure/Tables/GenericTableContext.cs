@@ -130,6 +130,7 @@ namespace lorvinix.Data.Azure.Tables
             // loaded again.
             _context.MergeOption = MergeOption.PreserveChanges;
             _context.ResolveType = ResolveType;
+            _context.ResolveName = ResolveName;
             _currentOperationEventArgs = new GenericTableContextOperationEventArgs();
         }
 
