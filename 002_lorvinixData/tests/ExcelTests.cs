@@ -7,6 +7,9 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using lorvinix.Data.Excel;
+using NPOI.HSSF.UserModel;
+using NPOI.SS.UserModel;
+using NPOI.XSSF.UserModel;
 using Xunit;
 
 namespace lorvinix.Data.Tests
@@ -36,11 +39,11 @@ namespace lorvinix.Data.Tests
             string file = NewWorkbook(extension);
             using (var tr = new Transaccion(file))
             {
-                tr.CrearTabla("Personas", new NameValueCollection { { "Nombre", "TEXT" }, { "Edad", "INTEGER" } });
-                foreach (var persona in new[] { "Ana:30", "Bob:40", "O'Neil:25" })
+                tr.CrearTabla("Personas", new NameValueCollection { { "Nombre", "TEXT" }, { "Edad", "INTEGER" }, { "Alta", "DATETIME" } });
+                foreach (var persona in new[] { "Ana:30:2021-01-05", "Bob:40:2019-03-20", "O'Neil:25:2018-12-31" })
                 {
                     string[] parts = persona.Split(':');
-                    Assert.Equal(1, tr.Insert("Personas", new SortedList<string, object> { { "Nombre", parts[0] }, { "Edad", int.Parse(parts[1]) } }));
+                    Assert.Equal(1, tr.Insert("Personas", new SortedList<string, object> { { "Nombre", parts[0] }, { "Edad", int.Parse(parts[1]) }, { "Alta", DateTime.Parse(parts[2], CultureInfo.InvariantCulture) } }));
                 }
                 Assert.Equal(1, tr.Update("Personas", new SortedList<string, object> { { "Edad", 41 } }, "Nombre = 'Bob'"));
             }
@@ -52,6 +55,7 @@ namespace lorvinix.Data.Tests
                 Assert.Equal(new object[] { "Bob", "Ana" }, tabla.Rows.Cast<DataRow>().Select(r => r["Nombre"]));
                 Assert.Equal(41.0, tabla.Rows[0]["Edad"]);
                 Assert.Equal(3, tr.ObtenerDataTable("Personas").Rows.Count);
+                Assert.Equal(new object[] { "O'Neil", "Bob", "Ana" }, tr.ObtenerDataTable("Personas", string.Empty, "Alta").Rows.Cast<DataRow>().Select(r => r["Nombre"]));
                 Assert.Single(tr.ObtenerDataTable("Personas", "Nombre = 'O''Neil'").Rows);
 
                 Assert.Equal(new object[] { "Ana", "O'Neil" }, ReadAll(tr.Select("Personas", new List<string> { "Nombre", "Edad" }, "Edad < 35", "Nombre"), "Nombre"));
@@ -64,6 +68,53 @@ namespace lorvinix.Data.Tests
                 lector.Close();
                 tr.Close();
             }
+            File.Delete(file);
+        }
+
+        [Theory]
+        [InlineData(".xls")]
+        [InlineData(".xlsx")]
+        public void AnExistingWorkbookKeepsItsDatesBooleansAndOtherSheets(string extension)
+        {
+            string file = NewWorkbook(extension);
+            IWorkbook made = extension == ".xlsx" ? (IWorkbook)new XSSFWorkbook() : new HSSFWorkbook();
+            ICellStyle dateStyle = made.CreateCellStyle();
+            dateStyle.DataFormat = made.CreateDataFormat().GetFormat("dd/mm/yyyy");
+            ISheet clientes = made.CreateSheet("Clientes");
+            object[][] rows = { new object[] { "Nombre", "Alta", "Activo" }, new object[] { "Aceros", new DateTime(2021, 6, 1), true }, new object[] { "O'Brien", new DateTime(2018, 2, 3), false } };
+            for (int r = 0; r < rows.Length; r++)
+            {
+                IRow row = clientes.CreateRow(r);
+                row.CreateCell(0).SetCellValue((string)rows[r][0]);
+                if (r == 0) { row.CreateCell(1).SetCellValue("Alta"); row.CreateCell(2).SetCellValue("Activo"); continue; }
+                row.CreateCell(1).SetCellValue((DateTime)rows[r][1]);
+                row.GetCell(1).CellStyle = dateStyle;
+                row.CreateCell(2).SetCellValue((bool)rows[r][2]);
+            }
+            ISheet resumen = made.CreateSheet("Resumen");
+            resumen.CreateRow(0).CreateCell(0).SetCellValue("Monto");
+            resumen.CreateRow(1).CreateCell(0).SetCellValue("n/a");
+            resumen.CreateRow(2).CreateCell(0).SetCellValue(15);
+            resumen.CreateRow(3).CreateCell(0).SetCellFormula("SUM(A2:A3)");
+            using (var stream = File.Create(file)) made.Write(stream);
+
+            using (var tr = new Transaccion(file))
+            {
+                tr.Insert("Clientes", new SortedList<string, object> { { "Nombre", "Zeta" }, { "Alta", new DateTime(2019, 5, 4, 8, 30, 0) }, { "Activo", true } });
+                DataTable tabla = tr.ObtenerDataTable("Clientes", "Alta > " + Formato.Formatear(new DateTime(2018, 12, 31)), "Alta");
+                Assert.Equal(new object[] { "Zeta", new DateTime(2019, 5, 4, 8, 30, 0), true }, tabla.Rows[0].ItemArray);
+                Assert.Equal(new object[] { "Aceros", new DateTime(2021, 6, 1), true }, tabla.Rows[1].ItemArray);
+                Assert.Equal(2, tabla.Rows.Count);
+            }
+
+            IWorkbook saved;
+            using (var stream = File.OpenRead(file)) saved = WorkbookFactory.Create(stream);
+            ICell alta = saved.GetSheet("Clientes").GetRow(3).GetCell(1);
+            Assert.True(DateUtil.IsCellDateFormatted(alta));
+            Assert.Equal(new DateTime(2019, 5, 4, 8, 30, 0), alta.DateCellValue);
+            Assert.Equal(CellType.Boolean, saved.GetSheet("Clientes").GetRow(2).GetCell(2).CellType);
+            Assert.Equal(15, saved.GetSheet("Resumen").GetRow(2).GetCell(0).NumericCellValue);
+            Assert.Equal("SUM(A2:A3)", saved.GetSheet("Resumen").GetRow(3).GetCell(0).CellFormula);
             File.Delete(file);
         }
 
@@ -97,13 +148,14 @@ namespace lorvinix.Data.Tests
         }
 
         [Fact]
-        public void FormatoWritesADecimalWithAPointUnderASpanishCulture()
+        public void FormatoWritesDecimalsAndDatesAlikeUnderACultureWithOtherSeparators()
         {
             CultureInfo culture = Thread.CurrentThread.CurrentCulture;
             try
             {
-                Thread.CurrentThread.CurrentCulture = new CultureInfo("es-ES");
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("fi-FI");
                 Assert.Equal("'1234.25'", Formato.Formatear((object)1234.25m));
+                Assert.Equal("'05/03/2025 14:30:07'", Formato.Formatear((object)new DateTime(2025, 3, 5, 14, 30, 7)));
             }
             finally
             {

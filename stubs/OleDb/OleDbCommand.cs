@@ -11,6 +11,8 @@ namespace System.Data.OleDb
     internal class OleDbCommand : IDisposable
     {
         private static readonly Regex CreateTable = new Regex(@"^\s*CREATE\s+TABLE\s+(?:\[([^\]]+)\]|(\w+))\s*\((.*)\)\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+        private static readonly Regex Target = new Regex(@"^\s*(?:INSERT\s+INTO|UPDATE|CREATE\s+TABLE)\s+\[([^\]]+)\]", RegexOptions.IgnoreCase);
+        private static readonly Regex Date = new Regex(@"^(?:DATE|DATETIME|TIME)\b", RegexOptions.IgnoreCase);
         private static readonly Regex Numeric = new Regex(@"INT|LONG|DOUBLE|SINGLE|FLOAT|REAL|CURRENCY|MONEY|DEC|NUMERIC|BYTE|SHORT|COUNTER|BIT|BOOL|YESNO", RegexOptions.IgnoreCase);
 
         public OleDbConnection Connection { get; set; }
@@ -20,11 +22,12 @@ namespace System.Data.OleDb
         public int ExecuteNonQuery()
         {
             int count;
-            using (var command = Connection.Command(Translate(CommandText)))
+            string sql = Translate(CommandText);
+            using (var command = Connection.Command(sql))
             {
                 count = command.ExecuteNonQuery();
             }
-            Connection.Save();
+            Connection.Save(Target.Match(sql).Groups[1].Value);
             return count;
         }
 
@@ -42,8 +45,8 @@ namespace System.Data.OleDb
         }
 
         /// <summary>
-        /// CREATE TABLE Name makes the sheet Name, that is the table [Name$]; a cell holds a number
-        /// or text, so each column is one or the other.
+        /// CREATE TABLE Name makes the sheet Name, that is the table [Name$]; a cell holds a date, a
+        /// number or text, so each column is one of them.
         /// </summary>
         private static string Translate(string sql)
         {
@@ -60,7 +63,7 @@ namespace System.Data.OleDb
                 if (list[i] != ',' || depth > 0) continue;
                 string[] parts = list.Substring(start, i - start).Trim().Split(new[] { ' ' }, 2);
                 columns.Append(columns.Length > 0 ? ", " : string.Empty).Append(parts[0])
-                       .Append(parts.Length > 1 && Numeric.IsMatch(parts[1]) ? " DOUBLE" : " TEXT");
+                       .Append(parts.Length < 2 ? " TEXT" : Date.IsMatch(parts[1]) ? " " + OleDbConnection.DateType : Numeric.IsMatch(parts[1]) ? " DOUBLE" : " TEXT");
                 start = i + 1;
             }
             string name = create.Groups[1].Success ? create.Groups[1].Value : create.Groups[2].Value;

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Mono.Data.Sqlite;
@@ -17,6 +18,9 @@ namespace System.Data.OleDb
 {
     internal class OleDbConnection : IDisposable
     {
+        // A date column: its values are kept as ISO text, and compared and ordered as dates.
+        internal const string DateType = "DATETIME COLLATE ExcelDate";
+
         private string _file;
         private IWorkbook _workbook;
         private ICellStyle _dateStyle;
@@ -47,6 +51,11 @@ namespace System.Data.OleDb
             {
                 Load(_workbook.GetSheetAt(i));
             }
+        }
+
+        static OleDbConnection()
+        {
+            SqliteFunction.RegisterFunction(typeof(ExcelDate));
         }
 
         public OleDbCommand CreateCommand()
@@ -89,44 +98,56 @@ namespace System.Data.OleDb
         }
 
         /// <summary>
-        /// Writes every table back to its sheet, and the workbook to its file.
+        /// Writes the table named back to its sheet, and the workbook to its file; the other sheets
+        /// stay as they were. Formato's date literals in a date column become dates first.
         /// </summary>
-        internal void Save()
+        internal void Save(string table)
         {
+            var dateColumns = new List<string>();
+            using (var reader = Command("PRAGMA table_info([" + table + "])").ExecuteReader())
+            {
+                while (reader.Read()) if (reader.GetString(2) == "DATETIME") dateColumns.Add("[" + reader.GetString(1) + "]");
+            }
+            foreach (string c in dateColumns)
+            {
+                using (var toIso = Command("UPDATE [" + table + "] SET " + c + " = substr(" + c + ", 7, 4) || '-' || substr(" + c + ", 4, 2) || '-' || substr(" + c + ", 1, 2) || substr(" + c + ", 11)"
+                    + " WHERE " + c + " GLOB '[0-9][0-9]/[0-9][0-9]/[0-9][0-9][0-9][0-9] [0-9][0-9]:[0-9][0-9]:[0-9][0-9]'"))
+                {
+                    toIso.ExecuteNonQuery();
+                }
+            }
+
             if (_dateStyle == null)
             {
                 _dateStyle = _workbook.CreateCellStyle();
                 _dateStyle.DataFormat = _workbook.CreateDataFormat().GetFormat("yyyy-mm-dd hh:mm:ss");
             }
-            foreach (string table in TableNames())
+            string sheetName = table.TrimEnd('$');
+            ISheet sheet = _workbook.GetSheet(sheetName) ?? _workbook.CreateSheet(sheetName);
+            for (int i = sheet.LastRowNum; i >= 0; i--)
             {
-                string sheetName = table.TrimEnd('$');
-                ISheet sheet = _workbook.GetSheet(sheetName) ?? _workbook.CreateSheet(sheetName);
-                for (int i = sheet.LastRowNum; i >= 0; i--)
+                IRow old = sheet.GetRow(i);
+                if (old != null) sheet.RemoveRow(old);
+            }
+            using (var reader = Command("SELECT * FROM [" + table + "]").ExecuteReader())
+            {
+                IRow header = sheet.CreateRow(0);
+                for (int c = 0; c < reader.FieldCount; c++)
                 {
-                    IRow old = sheet.GetRow(i);
-                    if (old != null) sheet.RemoveRow(old);
+                    header.CreateCell(c).SetCellValue(reader.GetName(c));
                 }
-                using (var reader = Command("SELECT * FROM [" + table + "]").ExecuteReader())
+                for (int r = 1; reader.Read(); r++)
                 {
-                    IRow header = sheet.CreateRow(0);
+                    IRow row = sheet.CreateRow(r);
                     for (int c = 0; c < reader.FieldCount; c++)
                     {
-                        header.CreateCell(c).SetCellValue(reader.GetName(c));
-                    }
-                    for (int r = 1; reader.Read(); r++)
-                    {
-                        IRow row = sheet.CreateRow(r);
-                        for (int c = 0; c < reader.FieldCount; c++)
-                        {
-                            object value = reader.IsDBNull(c) ? null : reader.GetValue(c);
-                            if (value == null) continue;
-                            ICell cell = row.CreateCell(c);
-                            if (value is string) cell.SetCellValue((string)value);
-                            else if (value is bool) cell.SetCellValue((bool)value);
-                            else if (value is DateTime) { cell.SetCellValue((DateTime)value); cell.CellStyle = _dateStyle; }
-                            else cell.SetCellValue(Convert.ToDouble(value));
-                        }
+                        object value = reader.IsDBNull(c) ? null : reader.GetValue(c);
+                        if (value == null) continue;
+                        ICell cell = row.CreateCell(c);
+                        if (value is string) cell.SetCellValue((string)value);
+                        else if (value is bool) cell.SetCellValue((bool)value);
+                        else if (value is DateTime) { cell.SetCellValue((DateTime)value); cell.CellStyle = _dateStyle; }
+                        else cell.SetCellValue(Convert.ToDouble(value));
                     }
                 }
             }
@@ -147,8 +168,8 @@ namespace System.Data.OleDb
         }
 
         /// <summary>
-        /// A sheet becomes a table; a column whose cells are all numbers or all dates gets that type,
-        /// as the provider guesses it, and any other column is text.
+        /// A sheet becomes a table; a column whose cells are all numbers, all dates or all booleans
+        /// gets that type, as the provider guesses it, and any other column is text.
         /// </summary>
         private void Load(ISheet sheet)
         {
@@ -167,7 +188,8 @@ namespace System.Data.OleDb
             {
                 var values = rows.Select(v => v[c]).Where(v => v != null).ToList();
                 if (values.Count > 0 && values.All(v => v is double)) return "DOUBLE";
-                if (values.Count > 0 && values.All(v => v is DateTime)) return "DATETIME";
+                if (values.Count > 0 && values.All(v => v is DateTime)) return DateType;
+                if (values.Count > 0 && values.All(v => v is bool)) return "BOOLEAN";
                 return "TEXT";
             }).ToList();
 
@@ -204,6 +226,26 @@ namespace System.Data.OleDb
                 default:
                     return null;
             }
+        }
+    }
+
+    /// <summary>
+    /// Compares two values of a date column as dates, whether ISO text or Formato's
+    /// 'dd/MM/yyyy HH:mm:ss', and any other text as text.
+    /// </summary>
+    [SqliteFunction(Name = "ExcelDate", FuncType = FunctionType.Collation)]
+    internal class ExcelDate : SqliteFunction
+    {
+        public override int Compare(string x, string y)
+        {
+            DateTime a, b;
+            return ToDate(x, out a) && ToDate(y, out b) ? a.CompareTo(b) : string.CompareOrdinal(x, y);
+        }
+
+        private static bool ToDate(string text, out DateTime date)
+        {
+            return DateTime.TryParseExact(text, "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out date)
+                || DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out date);
         }
     }
 }

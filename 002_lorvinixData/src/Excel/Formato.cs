@@ -57,9 +57,9 @@ namespace lorvinix.Data.Excel
 
 		public static string Formatear(DateTime valor)
 		{
-			// Uses a fixed day-first pattern, so the output does not depend on the machine's date
-			// settings.
-			return Formatear(Convert.ToString(valor.ToString("dd/MM/yyyy HH:mm:ss")));
+			// Uses a fixed day-first pattern in the invariant culture, so the output does not depend
+			// on the machine's date settings.
+			return Formatear(Convert.ToString(valor.ToString("dd/MM/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture)));
 		}
 
 		public static string Formatear(bool valor)
