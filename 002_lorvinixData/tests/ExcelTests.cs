@@ -85,11 +85,13 @@ namespace lorvinix.Data.Tests
             for (int r = 0; r < rows.Length; r++)
             {
                 IRow row = clientes.CreateRow(r);
-                row.CreateCell(0).SetCellValue((string)rows[r][0]);
-                if (r == 0) { row.CreateCell(1).SetCellValue("Alta"); row.CreateCell(2).SetCellValue("Activo"); continue; }
-                row.CreateCell(1).SetCellValue((DateTime)rows[r][1]);
-                row.GetCell(1).CellStyle = dateStyle;
-                row.CreateCell(2).SetCellValue((bool)rows[r][2]);
+                for (int c = 0; c < rows[r].Length; c++)
+                {
+                    ICell cell = row.CreateCell(c);
+                    if (rows[r][c] is string) cell.SetCellValue((string)rows[r][c]);
+                    else if (rows[r][c] is bool) cell.SetCellValue((bool)rows[r][c]);
+                    else { cell.SetCellValue((DateTime)rows[r][c]); cell.CellStyle = dateStyle; }
+                }
             }
             ISheet resumen = made.CreateSheet("Resumen");
             resumen.CreateRow(0).CreateCell(0).SetCellValue("Monto");
