@@ -20,6 +20,15 @@ namespace lorvinix.Data.Tests
         protected override bool IsPoisonMessage(CloudQueueMessage message) { return message.AsString.StartsWith("poison"); }
     }
 
+    public class NumberQueue : GenericQueue<int>
+    {
+        public NumberQueue() : base(AzureTests.Account, "q" + Guid.NewGuid().ToString("N")) { }
+
+        protected override string GetMessageFromObj(int obj) { return obj.ToString(); }
+        protected override int GetObjFromMessage(CloudQueueMessage message) { return int.Parse(message.AsString); }
+        protected override bool IsPoisonMessage(CloudQueueMessage message) { return false; }
+    }
+
     public class Customer : TableServiceEntity
     {
         public Customer() { }
@@ -89,20 +98,22 @@ namespace lorvinix.Data.Tests
         [Fact]
         public void ProcessorHandlesItemsAndDeletesThem()
         {
-            var queue = new TextQueue();
-            queue.Enqueue("job");
+            // A value-type item: the empty queue after it hands nothing to Processing.
+            var queue = new NumberQueue();
+            queue.Enqueue(7);
             var handled = new ManualResetEventSlim();
-            string seen = null;
-            queue.Processor.Processing += (s, e) => { seen = e.Item; handled.Set(); };
+            var seen = new List<int>();
+            queue.Processor.Processing += (s, e) => { seen.Add(e.Item); handled.Set(); };
             queue.Processor.Start();
             Assert.True(handled.Wait(10000));
             Thread.Sleep(500);
             queue.Processor.Stop();
 
-            Assert.Equal("job", seen);
+            Assert.Equal(new[] { 7 }, seen);
             Assert.False(queue.Processor.IsRunning);
             DequeueReceipt receipt;
-            Assert.Null(queue.BeginDequeue(out receipt));
+            queue.BeginDequeue(out receipt);
+            Assert.Null(receipt.MessageId);
         }
 
         [Fact]
@@ -168,12 +179,22 @@ namespace lorvinix.Data.Tests
         }
 
         [Fact]
-        public void UpdateOfAMissingEntityThrowsAndDeleteOfOneIsIgnored()
+        public void FailedChangesThrowAndAreNotSentAgainAndMissingRowsAreIgnoredOnDelete()
         {
             var table = NewTable();
             var ex = Assert.Throws<Exception>(() => table.Update(new Customer("a", "1", "Ann")));
             Assert.Equal("The entity [" + table.EntitySetName + "](PartitionKey='a', RowKey='1') doesn't exist.", ex.Message);
             table.Delete("a", "1");
+            Assert.Equal(0, table.Count());
+
+            table.Add(new Customer("a", "1", "Ann"));
+            Assert.ThrowsAny<Exception>(() => table.Add(new Customer("a", "1", "Ann")));
+            Assert.Throws<Exception>(() => table.AddInBatch(new[] { new Customer("a", "2", "Bob"), new Customer("a", "3%", "Cid") }));
+            table.Add(new Customer("a", "4", "Dan"));
+            Assert.Equal(new[] { "Ann", "Dan" }, table.GetAll().Select(c => c.Name));
+
+            // A batch that holds a missing row still deletes the others.
+            table.DeleteInBatch(new List<Customer> { new Customer("a", "1", null), new Customer("a", "2", null), new Customer("a", "4", null) });
             Assert.Equal(0, table.Count());
         }
 
@@ -213,8 +234,10 @@ namespace lorvinix.Data.Tests
             model.Synchronize();
             Assert.Equal(new[] { prefix + "one", prefix + "two" }, manager.GetNames(prefix).OrderBy(n => n));
 
+            model.TableNames.Add(prefix.ToUpperInvariant() + "ONE");
             model.Synchronize(TablesModelSynchronizationOption.DeleteAzureTableIfNotInModel);
-            Assert.Equal(new[] { prefix + "two" }, manager.GetNames());
+            Assert.Equal(new[] { prefix + "one", prefix + "two" }, manager.GetNames().OrderBy(n => n));
+            Assert.True(manager.Delete(prefix + "one"));
             Assert.True(manager.Delete(prefix + "two"));
             Assert.False(manager.Delete(prefix + "two"));
             Assert.False(manager.Exists(prefix + "two"));

@@ -114,10 +114,21 @@ namespace Microsoft.WindowsAzure.StorageClient
                 }
                 else
                 {
+                    // With ContinueOnError every change is sent, and the first failure is thrown
+                    // at the end; a failed change stays pending.
+                    RequestFailedException failure = null;
                     foreach (var descriptor in changes)
                     {
-                        Saved(descriptor, TableOf(descriptor), Send(descriptor, options));
+                        try
+                        {
+                            Saved(descriptor, TableOf(descriptor), Send(descriptor, options));
+                        }
+                        catch (RequestFailedException ex) when ((options & SaveChangesOptions.ContinueOnError) == SaveChangesOptions.ContinueOnError)
+                        {
+                            failure = failure ?? ex;
+                        }
                     }
+                    if (failure != null) throw failure;
                 }
             }
             catch (RequestFailedException ex)

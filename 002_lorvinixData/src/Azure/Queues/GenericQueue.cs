@@ -179,8 +179,8 @@ namespace lorvinix.Data.Azure.Queues
                 var message = _cloudQueue.GetMessage(visibilityTimeout);
                 if (message == null)
                 {
-                    // An empty queue returns default(T) and a receipt with null fields. For
-                    // reference types that is null, which the processor reads as an empty queue.
+                    // An empty queue returns default(T) and a receipt with null fields; the
+                    // processor reads the null MessageId as an empty queue.
                     return result;
                 }
 

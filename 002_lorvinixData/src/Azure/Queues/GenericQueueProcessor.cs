@@ -159,9 +159,9 @@ namespace lorvinix.Data.Azure.Queues
 
                 item = Queue.BeginDequeue(MessageVisibilityTimeout, out receipt);
 
-                // A value-type T never equals null here, so default values from an empty queue
-                // would be handed to Processing.
-                if (item != null)
+                // An empty queue leaves the receipt without a message id, whatever T is, so a
+                // value-type default is never handed to Processing.
+                if (receipt.MessageId != null)
                 {
                     // Processing Event
                     OnProcessing(new QueueProcessorProcessingEventArgs<T>(item));

@@ -429,7 +429,7 @@ namespace lorvinix.Data.Azure.Tables
 
         /// <summary>
         /// When skipExistenceCheck is true, a 404 from the service counts as success, for example
-        /// when deleting a row that is already gone. The event is raised and deleted entries are
+        /// when deleting a row that is already gone. The event is raised and pending entries are
         /// detached even if the save throws.
         /// </summary>
         private void SaveChanges(SaveChangesOptions options, bool skipExistenceCheck)
@@ -446,7 +446,12 @@ namespace lorvinix.Data.Azure.Tables
 
                     if (dataException != null && dataException.StatusCode == 404)
                     {
-                        // Ignore not found exception
+                        // Ignore not found exception. The service undoes a failed batch as a
+                        // whole, so its changes are sent again one by one.
+                        if ((options & SaveChangesOptions.Batch) == SaveChangesOptions.Batch)
+                        {
+                            SaveChangesIgnoringNotFound();
+                        }
                     }
                     else
                     {
@@ -457,22 +462,45 @@ namespace lorvinix.Data.Azure.Tables
                 finally
                 {
                     RaiseChangesSaved();
-                    ClearDeletedEntities();
+                    ClearPendingEntities();
                 }
 
             }
             else
             {
-                _context.SaveChanges(options);
-                RaiseChangesSaved();
-                ClearDeletedEntities();
+                try
+                {
+                    _context.SaveChanges(options);
+                    RaiseChangesSaved();
+                }
+                finally
+                {
+                    ClearPendingEntities();
+                }
             }
         }
 
-        private void ClearDeletedEntities()
+        private void SaveChangesIgnoringNotFound()
         {
-            // Deleted entries left in the context would be sent again on the next save.
-            var toDelete = _context.Entities.Where(en => en.State == EntityStates.Deleted);
+            try
+            {
+                _context.SaveChanges(SaveChangesOptions.ContinueOnError);
+            }
+            catch (DataServiceRequestException ex)
+            {
+                var dataException = ex.InnerException as DataServiceClientException;
+                if (dataException == null || dataException.StatusCode != 404)
+                {
+                    throw;
+                }
+            }
+        }
+
+        private void ClearPendingEntities()
+        {
+            // Entries still pending after a save, deleted or failed, would be sent again on the
+            // next save.
+            var toDelete = _context.Entities.Where(en => en.State != EntityStates.Unchanged);
 
             //Sometimes a deleted entity still stays in the context. This will prevent
             //it from being deleted in the next save changes operation.
@@ -522,7 +550,16 @@ namespace lorvinix.Data.Azure.Tables
 
                 foreach (var entity in partitionGroup)
                 {
-                    operation(entity, skipExistenceCheck);
+                    try
+                    {
+                        operation(entity, skipExistenceCheck);
+                    }
+                    catch
+                    {
+                        // The entities of this batch already handed to the context are dropped.
+                        ClearPendingEntities();
+                        throw;
+                    }
                     count++;
 
                     //Save in batch; once it reaches batchsize

@@ -47,9 +47,8 @@ namespace lorvinix.Data.Azure.Tables
                     var azureTableNames = _azureTableManager.GetNames();
                     foreach (var tableName in azureTableNames)
                     {
-                        // The match is case-sensitive, so a storage name that differs only in
-                        // letter case from a declared name would be deleted.
-                        if (!TableNames.Contains(tableName))
+                        // Table names are not case-sensitive in storage, so neither is the match.
+                        if (!TableNames.Contains(tableName, StringComparer.OrdinalIgnoreCase))
                         {
                             _azureTableManager.Delete(tableName);
                         }
