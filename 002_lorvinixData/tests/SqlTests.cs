@@ -132,13 +132,18 @@ namespace lorvinix.Data.Tests
             insert.AddFieldWithValue(new SchemaFieldName("Name"), "Ann");
             insert.AddFieldWithValue(new SchemaFieldName("Age"), 41);
             insert.AddFieldWithValue(new SchemaFieldName("Unit Price"), 9.5m);
-            Assert.Equal("INSERT INTO [DInsJob] ([Name], [Age], [Unit Price]) VALUES (@Name, @Age, @UnitPrice)", insert.Cmd);
+            insert.AddFieldWithValue(new SchemaFieldName("UnitPrice"), 8m);
+            insert.AddFieldWithValue(new SchemaFieldName("Unit-Price"), 7m);
+            Assert.Equal("INSERT INTO [DInsJob] ([Name], [Age], [Unit Price], [UnitPrice], [Unit-Price]) VALUES (@Name, @Age, @UnitPrice, @UnitPrice2, @UnitPrice3)", insert.Cmd);
 
             var tr = new Transaccion(Name);
-            tr.ExecuteNonQuery("ALTER TABLE [DInsJob] ADD [Unit Price] DECIMAL(9,2)");
+            foreach (string column in new[] { "[Unit Price]", "[UnitPrice]", "[Unit-Price]" })
+            {
+                tr.ExecuteNonQuery("ALTER TABLE [DInsJob] ADD " + column + " DECIMAL(9,2)");
+            }
             Assert.Equal(1, tr.ExecuteNonQuery(insert.Cmd, insert.Parameters));
             Assert.Equal(41, tr.ExecuteScalar("SELECT Age FROM [DInsJob] WHERE Name = 'Ann'"));
-            Assert.Equal(9.5m, tr.ExecuteScalar("SELECT [Unit Price] FROM [DInsJob] WHERE Name = 'Ann'"));
+            Assert.Equal(7m, tr.ExecuteScalar("SELECT [Unit-Price] FROM [DInsJob] WHERE [Unit Price] = 9.5"));
             tr.Commit();
         }
     }

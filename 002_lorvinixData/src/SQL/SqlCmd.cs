@@ -35,8 +35,8 @@ namespace lorvinix.Data.SQL
 			fieldName = Regex.Replace(fieldName, @"\W", string.Empty);
 			var parameterName = string.Format("@{0}", fieldName);
 
-			var count = _parameters.Count(p => p.ParameterName == parameterName);
-			if (count > 0) { parameterName += count + 1; }
+			var count = 1;
+			while (_parameters.Any(p => p.ParameterName == parameterName)) { parameterName = string.Format("@{0}{1}", fieldName, ++count); }
 
 			_parameters.Add(new SqlParameter(parameterName, value));
 
