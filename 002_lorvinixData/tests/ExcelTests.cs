@@ -93,7 +93,7 @@ namespace lorvinix.Data.Tests
                     else { cell.SetCellValue((DateTime)rows[r][c]); cell.CellStyle = dateStyle; }
                 }
             }
-            ISheet resumen = made.CreateSheet("Resumen");
+            ISheet resumen = made.CreateSheet("Resumen Anual");
             resumen.CreateRow(0).CreateCell(0).SetCellValue("Monto");
             resumen.CreateRow(1).CreateCell(0).SetCellValue("n/a");
             resumen.CreateRow(2).CreateCell(0).SetCellValue(15);
@@ -102,6 +102,7 @@ namespace lorvinix.Data.Tests
 
             using (var tr = new Transaccion(file))
             {
+                Assert.Equal(new[] { "Clientes", "Resumen Anual" }, tr.ObtenerNombresDeTablas());
                 tr.Insert("Clientes", new SortedList<string, object> { { "Nombre", "Zeta" }, { "Alta", new DateTime(2019, 5, 4, 8, 30, 0) }, { "Activo", true } });
                 DataTable tabla = tr.ObtenerDataTable("Clientes", "Alta > " + Formato.Formatear(new DateTime(2018, 12, 31)), "Alta");
                 Assert.Equal(new object[] { "Zeta", new DateTime(2019, 5, 4, 8, 30, 0), true }, tabla.Rows[0].ItemArray);
@@ -115,8 +116,8 @@ namespace lorvinix.Data.Tests
             Assert.True(DateUtil.IsCellDateFormatted(alta));
             Assert.Equal(new DateTime(2019, 5, 4, 8, 30, 0), alta.DateCellValue);
             Assert.Equal(CellType.Boolean, saved.GetSheet("Clientes").GetRow(2).GetCell(2).CellType);
-            Assert.Equal(15, saved.GetSheet("Resumen").GetRow(2).GetCell(0).NumericCellValue);
-            Assert.Equal("SUM(A2:A3)", saved.GetSheet("Resumen").GetRow(3).GetCell(0).CellFormula);
+            Assert.Equal(15, saved.GetSheet("Resumen Anual").GetRow(2).GetCell(0).NumericCellValue);
+            Assert.Equal("SUM(A2:A3)", saved.GetSheet("Resumen Anual").GetRow(3).GetCell(0).CellFormula);
             File.Delete(file);
         }
 

@@ -64,7 +64,8 @@ namespace System.Data.OleDb
         }
 
         /// <summary>
-        /// Only the "Tables" collection: one row per sheet, TABLE_NAME as the provider gives it ("Name$").
+        /// Only the "Tables" collection: one row per sheet, TABLE_NAME as the provider gives it ("Name$"),
+        /// quoted when the name holds other characters than letters, digits and '_' ("'My Sheet$'").
         /// </summary>
         public DataTable GetSchema(string collectionName)
         {
@@ -73,7 +74,7 @@ namespace System.Data.OleDb
             tables.Columns.Add("TABLE_TYPE");
             foreach (string name in TableNames())
             {
-                tables.Rows.Add(name, "TABLE");
+                tables.Rows.Add(name.TrimEnd('$').All(c => char.IsLetterOrDigit(c) || c == '_') ? name : "'" + name + "'", "TABLE");
             }
             return tables;
         }

@@ -28,7 +28,7 @@ namespace lorvinix.Data.Excel
         public Transaccion(string nombreArchivo)
         {
             // extencion del archivo
-            this.blnEsExcel2007 = Path.GetExtension(nombreArchivo) == ".xlsx";
+            this.blnEsExcel2007 = string.Equals(Path.GetExtension(nombreArchivo), ".xlsx", StringComparison.OrdinalIgnoreCase);
 
             // rellenar cadena de conexion
             this.objConexion = new OleDbConnection();
@@ -59,7 +59,7 @@ namespace lorvinix.Data.Excel
             string strNombreTabla;
             foreach (DataRow objRow in objTablaTmp.Rows)
             {
-                strNombreTabla = Convert.ToString(objRow["TABLE_NAME"]).TrimEnd(new char[] { '$', '\'' });
+                strNombreTabla = Convert.ToString(objRow["TABLE_NAME"]).TrimEnd(new char[] { '$', '\'' }).TrimStart('\'');
                 objTablas.Add(strNombreTabla);
             }
             return objTablas;
@@ -85,7 +85,7 @@ namespace lorvinix.Data.Excel
             {
                 objSQL.Append(", " + campos.Keys[i] + " " + campos[i]);
             }
-            this.ExecuteNonQuery("CREATE TABLE " + nombreTabla + "(" + objSQL.ToString() + ")");
+            this.ExecuteNonQuery("CREATE TABLE [" + nombreTabla + "](" + objSQL.ToString() + ")");
         }
         /// <summary>
         /// Obtiene un DataTable con todos los datos de la tabla de una hoja de Excel
