@@ -65,18 +65,20 @@ namespace lorvinix.Data.Sql
                         throw new Exception("OrderBy expressions must be declared for the pagination to work.");
                     }
 
-                    // The inner query keeps only the first LastRowNumber rows, and the outer one
-                    // filters to the page. For start 20 and size 10 this is TOP (30) and RowNumber
-                    // BETWEEN 21 AND 30.
+                    // The inner query keeps only the first LastRowNumber rows in the sort order,
+                    // and the outer one filters to the page. For start 20 and size 10 this is
+                    // TOP (30) and RowNumber BETWEEN 21 AND 30.
                     string cmd = @"WITH [Result] AS
 (
     SELECT TOP ({0}) {1}, ROW_NUMBER() OVER ({2}) AS RowNumber
     FROM {3}
     {4}
+    {2}
 )
 SELECT {1}
 FROM [Result]
 WHERE RowNumber BETWEEN {5} AND {6}
+ORDER BY RowNumber
 ";
                     return string.Format(cmd,
                         LastRowNumber,

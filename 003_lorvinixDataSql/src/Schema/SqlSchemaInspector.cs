@@ -104,8 +104,9 @@ namespace lorvinix.Data.Sql.Schema
                 // opens many connections.
                 foreach (var table in tablesSchema)
                 {
-                    // Columns are looked up by table name only, without the schema owner.
-                    table.Columns = GetTableColumns(table.Name)
+                    // Columns are looked up by table name and schema owner, so a table of the same
+                    // name in another schema adds none of its columns.
+                    table.Columns = GetColumnsSchema(table.Name, owner: table.Schema)
                                         .ToList();
                 }
             }
@@ -155,15 +156,17 @@ namespace lorvinix.Data.Sql.Schema
                         }).ToList();
         }
 
-        private List<SqlColumnSchema> GetColumnsSchema(string tableName = null, string columnName = null)
+        private List<SqlColumnSchema> GetColumnsSchema(string tableName = null, string columnName = null, string owner = null)
         {
             SqlSchemaRestrictionsColumns restrictions = new SqlSchemaRestrictionsColumns
             {
+                Owner = owner,
                 TableName = tableName,
                 ColumnName = columnName
             };
 
-            // A null table or column name leaves that restriction open, so it matches every value.
+            // A null owner, table or column name leaves that restriction open, so it matches every
+            // value.
             return GetSchemaResults(SqlClientMetaDataCollectionNames.Columns, restrictions)
                         .Select(row => new SqlColumnSchema()
                         {
