@@ -95,6 +95,8 @@ namespace lorvinix.Data.Sql
 
         public void Begin(IsolationLevel isolationLevel)
         {
+            // An earlier Begin's connection is released first, which undoes its pending work.
+            Dispose();
             /// Abre una conexión y un objeto transacción
             objConection = new SqlConnection();
 

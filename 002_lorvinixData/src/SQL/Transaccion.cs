@@ -97,6 +97,9 @@ namespace lorvinix.Data.SQL
         /// </summary>
         public void Begin(IsolationLevel isolationLevel)
         {
+            // liberar la conexión de un Begin anterior, deshaciendo lo pendiente
+            this.Dispose();
+
             this.objConexion = new SqlConnection();
             
             // establecer cadena de conexión (forma: name=NombreCadena)
