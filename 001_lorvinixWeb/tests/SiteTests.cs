@@ -69,7 +69,7 @@ namespace lorvinix.Web.Tests
             var browser = new Browser().SignIn("ann");
             string page = browser.Html;
             browser.PostBack("DownloadBytes=Download bytes");
-            Assert.Equal("attachment; filename=hello.txt", browser.Response.Content.Headers.ContentDisposition.ToString());
+            Assert.Equal("attachment; filename=\"hello.txt\"", browser.Response.Content.Headers.ContentDisposition.ToString());
             Assert.Equal("text/plain", browser.Response.Content.Headers.ContentType.MediaType);
             Assert.Equal("Hello ann", browser.Html);
 
@@ -78,7 +78,7 @@ namespace lorvinix.Web.Tests
             Assert.Equal("%PDF-1.4 report", browser.Html);
 
             browser.Get("Default.aspx").PostBack("DownloadFile=Download a file");
-            Assert.Equal("attachment; filename=Notes.TXT", browser.Response.Content.Headers.ContentDisposition.ToString());
+            Assert.Equal("attachment; filename=\"Notes.TXT\"", browser.Response.Content.Headers.ContentDisposition.ToString());
             Assert.Equal("text/plain", browser.Response.Content.Headers.ContentType.MediaType);
             Assert.Equal("Notes of the example site.\n", browser.Html);
         }

@@ -106,9 +106,9 @@ namespace lorvinix.Web.UI
             // this call.
             using (BinaryReader brFileReader = new BinaryReader(fileStream))
             {
-                // A single Read call may return fewer bytes than requested; the unread tail stays
-                // zero in the buffer.
-                brFileReader.Read(bytPicturedata, 0, intLength);
+                // ReadBytes reads until it has intLength bytes or the stream ends, since a single
+                // Read call may return fewer bytes than requested.
+                bytPicturedata = brFileReader.ReadBytes(intLength);
             }
 
             ShowFileDownloadDialog(fileName, bytPicturedata);
@@ -123,8 +123,8 @@ namespace lorvinix.Web.UI
                 intLength = (int)fs.Length;
                 bytPicturedata = new byte[fs.Length];
 
-                // As with the stream overload, one Read may fill only part of the buffer.
-                fs.Read(bytPicturedata, 0, intLength);
+                // As with the stream overload, the bytes are read until the buffer is full.
+                bytPicturedata = new BinaryReader(fs).ReadBytes(intLength);
             }
 
             ShowFileDownloadDialog(fileName, bytPicturedata);
@@ -140,9 +140,8 @@ namespace lorvinix.Web.UI
             // Clearing first drops any page markup already buffered so only the file bytes reach
             // the browser.
             Response.Clear();
-            // The file name goes into the header unquoted, so names with spaces or semicolons may
-            // be cut off by the browser.
-            Response.AddHeader("Content-Disposition", "attachment; filename=" + fileName);
+            // The file name is quoted, so names with spaces or semicolons reach the browser whole.
+            Response.AddHeader("Content-Disposition", "attachment; filename=\"" + fileName + "\"");
             Response.AddHeader("Content-Length", fileBytes.Length.ToString());
             Response.ContentType = MimeTypes.GetFileMimeType(fileName);
             Response.BinaryWrite(fileBytes);
