@@ -442,9 +442,7 @@ namespace lorvinix.Data.Azure.Tables
                 }
                 catch (DataServiceRequestException ex)
                 {
-                    var dataException = ex.InnerException as DataServiceClientException;
-
-                    if (dataException != null && dataException.StatusCode == 404)
+                    if (IsNotFound(ex))
                     {
                         // Ignore not found exception. The service undoes a failed batch as a
                         // whole, so its changes are sent again one by one.
@@ -488,12 +486,17 @@ namespace lorvinix.Data.Azure.Tables
             }
             catch (DataServiceRequestException ex)
             {
-                var dataException = ex.InnerException as DataServiceClientException;
-                if (dataException == null || dataException.StatusCode != 404)
+                if (!IsNotFound(ex))
                 {
                     throw;
                 }
             }
+        }
+
+        private static bool IsNotFound(DataServiceRequestException ex)
+        {
+            var dataException = ex.InnerException as DataServiceClientException;
+            return dataException != null && dataException.StatusCode == 404;
         }
 
         private void ClearPendingEntities()
