@@ -98,10 +98,10 @@ namespace lorvinix.Web.UI
 
         public void ShowFileDownloadDialog(string fileName, Stream fileStream)
         {
-            // The cast to int limits this path to streams under 2 GB; the buffer is sized from
+            // The cast to int limits this path to streams under 2 GB; the byte count comes from
             // Length, so the stream must be seekable.
             int intLength = (int)fileStream.Length;
-            byte[] bytPicturedata = new byte[fileStream.Length];
+            byte[] bytPicturedata;
             // Disposing the reader also closes the caller's stream, so it cannot be reused after
             // this call.
             using (BinaryReader brFileReader = new BinaryReader(fileStream))
@@ -121,9 +121,8 @@ namespace lorvinix.Web.UI
             using (FileStream fs = File.OpenRead(path))
             {
                 intLength = (int)fs.Length;
-                bytPicturedata = new byte[fs.Length];
 
-                // As with the stream overload, the bytes are read until the buffer is full.
+                // As with the stream overload, ReadBytes reads until all intLength bytes are in.
                 bytPicturedata = new BinaryReader(fs).ReadBytes(intLength);
             }
 
