@@ -12,7 +12,7 @@ mono "$stubs/SqlServer/bin/Debug/net48/SqlServerStandIn.exe" 14330 "$data/sql" >
 pids=$!
 "$stubs/node_modules/.bin/azurite" --silent --skipApiVersionCheck --location "$data/azurite" >"$data/azurite.log" 2>&1 &
 pids="$pids $!"
-bash "$stubs/../001_lorvinixWeb/examples/Site/serve.sh" 18080 >"$data/site.log" 2>&1 &
+bash "$stubs/../lorvinix.Web/examples/Site/serve.sh" 18080 >"$data/site.log" 2>&1 &
 pids="$pids $!"
 trap 'kill $pids 2>/dev/null; wait 2>/dev/null; rm -rf "$data"' EXIT
 
