@@ -59,7 +59,7 @@ namespace lorvinix.Data.Excel
 		{
 			// Uses a fixed day-first pattern in the invariant culture, so the output does not depend
 			// on the machine's date settings.
-			return Formatear(Convert.ToString(valor.ToString("dd/MM/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture)));
+			return Formatear(valor.ToString("dd/MM/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
 		}
 
 		public static string Formatear(bool valor)
@@ -76,19 +76,19 @@ namespace lorvinix.Data.Excel
 			}
 
 
-			return Formatear(Convert.ToString(sBooleano));
+			return Formatear(sBooleano);
 		}
 
 		public static string Formatear(long valor)
 		{
-			return Formatear(Convert.ToString(valor.ToString().Trim()));
+			return Formatear(valor.ToString().Trim());
 		}
 
 		public static string Formatear(decimal valor)
 		{
 			string cadenaInsert = valor.ToString(System.Globalization.CultureInfo.InvariantCulture).Trim();
 			// The invariant culture gives a '.' decimal point whatever the current culture.
-			return Formatear(Convert.ToString(cadenaInsert));
+			return Formatear(cadenaInsert);
 		}
 
 		public static string Formatear(double valor)
@@ -103,7 +103,7 @@ namespace lorvinix.Data.Excel
 			// Gives the text 0x followed by the hex digits, and that text is quoted; an empty
 			// array gives '0x'.
 			string byteString = BitConverter.ToString(valor);
-			return Formatear(Convert.ToString("0x" + byteString.Replace("-", string.Empty)));
+			return Formatear("0x" + byteString.Replace("-", string.Empty));
 		}
 		#endregion
 	}
