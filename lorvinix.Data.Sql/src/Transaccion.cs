@@ -118,10 +118,10 @@ namespace lorvinix.Data.Sql
                 // configuration key, so "name=Main" looks up "Main".
                 if (_connectionString.StartsWith("name="))
                 {
-                    var connectionSstringName = _connectionString.Replace("name=", "");
-                    var settings = ConfigurationManager.ConnectionStrings[connectionSstringName];
+                    var connectionStringName = _connectionString.Replace("name=", "");
+                    var settings = ConfigurationManager.ConnectionStrings[connectionStringName];
                     if (settings == null)
-                        throw new Exception("The connection string '" + connectionSstringName + "' is not configured.");
+                        throw new Exception("The connection string '" + connectionStringName + "' is not configured.");
                     _connectionString = settings.ConnectionString;
                 }
             }

@@ -101,32 +101,32 @@ namespace lorvinix.Web.UI
             // The cast to int limits this path to streams under 2 GB; the byte count comes from
             // Length, so the stream must be seekable.
             int intLength = (int)fileStream.Length;
-            byte[] bytPicturedata;
+            byte[] bytFileData;
             // Disposing the reader also closes the caller's stream, so it cannot be reused after
             // this call.
             using (BinaryReader brFileReader = new BinaryReader(fileStream))
             {
                 // ReadBytes reads until it has intLength bytes or the stream ends, since a single
                 // Read call may return fewer bytes than requested.
-                bytPicturedata = brFileReader.ReadBytes(intLength);
+                bytFileData = brFileReader.ReadBytes(intLength);
             }
 
-            ShowFileDownloadDialog(fileName, bytPicturedata);
+            ShowFileDownloadDialog(fileName, bytFileData);
         }
         public void ShowFileDownloadDialog(string fileName, string path)
         {
             int intLength = 0;
-            byte[] bytPicturedata = new byte[0];
+            byte[] bytFileData = new byte[0];
 
             using (FileStream fs = File.OpenRead(path))
             {
                 intLength = (int)fs.Length;
 
                 // As with the stream overload, ReadBytes reads until all intLength bytes are in.
-                bytPicturedata = new BinaryReader(fs).ReadBytes(intLength);
+                bytFileData = new BinaryReader(fs).ReadBytes(intLength);
             }
 
-            ShowFileDownloadDialog(fileName, bytPicturedata);
+            ShowFileDownloadDialog(fileName, bytFileData);
         }
 
         public void ShowFileDownloadDialog(string fileName, byte[] fileBytes)
